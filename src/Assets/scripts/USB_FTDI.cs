@@ -180,11 +180,11 @@ public class USB_FTDI : MonoBehaviour
 
                 USBPort.WriteTimeout = 200;
                 USBPort.ReadTimeout = 200;
-                USBPort.ReadBufferSize = 1024;
-                USBPort.WriteBufferSize = 1024;
 
                 if (!USBPort.IsOpen)
                 {
+                    USBPort.ReadBufferSize = 1024;
+                    USBPort.WriteBufferSize = 1024;
                     USBPort.Open();
                     Debug.Log("lookForHardware(): Opened COM port: " + ftdiDeviceCOMPort + " - Uptime = " + Time.unscaledTime);
                 }
