@@ -1,0 +1,7 @@
+public enum TextID
+{
+    wait_firmware_upgraded,
+    firmware_updated_successfully,
+    error_upgrading_firmware,
+    ok
+}
