@@ -7,10 +7,12 @@ using System.Threading;
 using FTD2XX_NET;
 
 using UnityEngine;
+using UnityEngine.UI;
 
 public static class App
 {
     public static SimulatedProcessor processor;
+    public static DualSliderController dualSlider;
     static CommManager.States state = CommManager.currentState;
 
     public static void Main()
@@ -32,6 +34,32 @@ public static class App
         }
 
         new GameObject("USB_FTDI").AddComponent<USB_FTDI>();
+
+        RectTransform bar = Rect("DualSlider", null, 200);
+        dualSlider = bar.gameObject.AddComponent<DualSliderController>();
+        dualSlider.minSlider = Rect("MinSlider", bar, 200).gameObject.AddComponent<MinimumSlider>();
+        dualSlider.maxSlider = Rect("MaxSlider", bar, 200).gameObject.AddComponent<MaximumSlider>();
+        dualSlider.minSlider.handleRect = Rect("MinHandle", dualSlider.minSlider.transform, 20);
+        dualSlider.maxSlider.handleRect = Rect("MaxHandle", dualSlider.maxSlider.transform, 20);
+        dualSlider.minHandler = dualSlider.minSlider.handleRect;
+        dualSlider.maxHandler = dualSlider.maxSlider.handleRect;
+        dualSlider.fill = Rect("Fill", bar, 200).gameObject.AddComponent<Image>();
+        dualSlider.minSlider.other = dualSlider.maxSlider;
+        dualSlider.maxSlider.other = dualSlider.minSlider;
+        dualSlider.minSlider.maxValue = dualSlider.maxSlider.maxValue = 100;
+        dualSlider.minValue = 0;
+        dualSlider.maxValue = 100;
+        dualSlider.wholeNumbers = true;
+        dualSlider.autoInit = true;
+        Frames(0);
+    }
+
+    static RectTransform Rect(string name, Transform parent, float width)
+    {
+        RectTransform rect = new GameObject(name).AddComponent<RectTransform>();
+        rect.SetParent(parent, false);
+        rect.sizeDelta = new Vector2(width, 20);
+        return rect;
     }
 
     public static void Command(string line)
@@ -43,6 +71,15 @@ public static class App
                 break;
             case "wait":
                 Frames(float.Parse(words[1], CultureInfo.InvariantCulture));
+                break;
+            case "min":
+            case "max":
+                Slider slider = words[0] == "min" ? dualSlider.minSlider : dualSlider.maxSlider;
+                slider.value = float.Parse(words[1], CultureInfo.InvariantCulture);
+                Frames(0);
+                RectTransform fill = dualSlider.fill.rectTransform;
+                Console.WriteLine("min " + dualSlider.minSlider.value + ", max " + dualSlider.maxSlider.value +
+                                  ", fill width " + fill.sizeDelta.x + " at x " + fill.position.x);
                 break;
             default:
                 Console.WriteLine("Unknown command: " + line);
