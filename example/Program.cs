@@ -14,6 +14,7 @@ public static class App
     public static SimulatedProcessor processor;
     public static DualSliderController dualSlider;
     static CommManager.States state = CommManager.currentState;
+    static string shownMessage;
 
     public static void Main()
     {
@@ -34,6 +35,13 @@ public static class App
         }
 
         new GameObject("USB_FTDI").AddComponent<USB_FTDI>();
+
+        GameObject messageBoxPrefab = new GameObject("MessageBox");
+        messageBoxPrefab.SetActive(false);
+        GameObject canvas = new GameObject("Canvas");
+        GameObject fwBinaryManager = new GameObject("FWBinaryManager");
+        fwBinaryManager.transform.SetParent(canvas.transform, false);
+        fwBinaryManager.AddComponent<FWBinaryManager>().messageBoxPrefab = messageBoxPrefab.AddComponent<MessageBox>();
 
         RectTransform bar = Rect("DualSlider", null, 200);
         dualSlider = bar.gameObject.AddComponent<DualSliderController>();
@@ -81,6 +89,13 @@ public static class App
                 Console.WriteLine("min " + dualSlider.minSlider.value + ", max " + dualSlider.maxSlider.value +
                                   ", fill width " + fill.sizeDelta.x + " at x " + fill.position.x);
                 break;
+            case "update": // as the app's menu does
+                FWBinaryManager.firmwarePath = words[1];
+                FWBinaryManager.state = FWBinaryManager.UpdateState.sendUpdateCmd;
+                break;
+            case "ok":
+                UnityEngine.Object.FindObjectOfType<MessageBox>()?.OnLeftButtonClick();
+                break;
             default:
                 Console.WriteLine("Unknown command: " + line);
                 break;
@@ -98,6 +113,11 @@ public static class App
             {
                 state = CommManager.currentState;
                 Console.WriteLine("CommManager.currentState: " + state);
+            }
+            string message = UnityEngine.Object.FindObjectOfType<MessageBox>()?.message; // while shown
+            if (message != shownMessage && (shownMessage = message) != null)
+            {
+                Console.WriteLine("MessageBox: " + message);
             }
             Thread.Sleep(16);
         } while (Time.unscaledTime < end);

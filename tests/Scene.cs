@@ -33,6 +33,17 @@ static class Scene
         return output.ToString();
     }
 
+    // Passes the commands, then runs frames until the output has the text, for 15 s at most.
+    public static string RunUntil(string text, params string[] commands)
+    {
+        string output = Run(commands);
+        for (int i = 0; i < 15 && !output.Contains(text); i++)
+        {
+            output += Run("wait 1");
+        }
+        return output;
+    }
+
     // Runs frames until the app is connected and Idle.
     public static void Connected()
     {

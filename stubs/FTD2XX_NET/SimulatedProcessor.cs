@@ -1,13 +1,16 @@
 // Stand-in for a DM processor plugged in behind its FTDI chip: not the real device nor its firmware.
 // It opens a pseudo-terminal and links its port name (COM1..COM9) in the current folder to it, so that
 // new SerialPort("COM7") opens it. It reads DM frames, drops those with a wrong checksum, prints what it got
-// and answers each good frame with a frame of the same command byte.
+// and answers each good frame with a frame of the same command byte. DM command 0x1F puts it in its bootloader.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Threading;
+
+using static System.Buffers.Binary.BinaryPrimitives;
 
 namespace FTD2XX_NET
 {
@@ -18,6 +21,10 @@ namespace FTD2XX_NET
         readonly int master;
         List<byte> frame;
         bool escaped;
+        bool bootloader;
+        readonly List<byte> packet = new List<byte>();
+        public readonly List<byte> Image = new List<byte>();
+        int imageAddress, imageSize;
 
         const int O_RDWR_NOCTTY = 0x102;
         [DllImport("libc")] static extern int posix_openpt(int flags);
@@ -53,7 +60,10 @@ namespace FTD2XX_NET
             {
                 foreach (byte b in buffer.Take((int)count))
                 {
-                    Receive(b);
+                    if (bootloader)
+                        ReceiveBootloader(b);
+                    else
+                        Receive(b);
                 }
             }
         }
@@ -94,6 +104,50 @@ namespace FTD2XX_NET
             }
             Console.WriteLine("Processor " + Description + " got: " + BitConverter.ToString(data).Replace('-', ' '));
             Write(Frame(data[0]));
+            bootloader = data[0] == 0x1F;
+        }
+
+        // Packets [size][checksum][command][data]; zero bytes between them are skipped. Answers ACK 0xCC or NAK 0x33.
+        void ReceiveBootloader(byte b)
+        {
+            if (packet.Count == 0 && b == 0) return;
+            packet.Add(b);
+            if (packet.Count < 3 || packet.Count < packet[0]) return;
+
+            byte command = packet[2];
+            byte[] data = packet.Skip(3).ToArray();
+            bool ok = ((command + data.Sum(x => x)) & 0xFF) == packet[1];
+            packet.Clear();
+            switch (command)
+            {
+                case 0x20: // ping
+                    break;
+                case 0x21: // download: address and size, big-endian
+                    ok &= data.Length == 8;
+                    if (ok)
+                    {
+                        imageAddress = ReadInt32BigEndian(data);
+                        imageSize = ReadInt32BigEndian(data.AsSpan(4));
+                        Image.Clear();
+                    }
+                    break;
+                case 0x24: // send data
+                    ok &= Image.Count + data.Length <= imageSize;
+                    if (ok) Image.AddRange(data);
+                    break;
+                case 0x25: // reset
+                    if (ok)
+                    {
+                        bootloader = false;
+                        Console.WriteLine("Processor " + Description + " updated: " + Image.Count + " bytes at 0x" + imageAddress.ToString("X") +
+                                          ", SHA-256 " + Convert.ToHexString(SHA256.HashData(Image.ToArray())).ToLowerInvariant());
+                    }
+                    break;
+                default:
+                    ok = false;
+                    break;
+            }
+            Write(ok ? (byte)0xCC : (byte)0x33);
         }
 
         // A DM frame: start 0x12, the data and their average as checksum, 0x7D before each control byte, end 0x13.

@@ -121,9 +121,11 @@ namespace UnityEngine
             public MonoBehaviour owner;
             public IEnumerator steps;
             public float due;
+            public int frame;
         }
 
         static readonly List<Routine> routines = new List<Routine>();
+        static int frameCount;
         bool started;
 
         public void StartCoroutine(IEnumerator routine)
@@ -145,12 +147,14 @@ namespace UnityEngine
             }
             var wait = routine.steps.Current as WaitForSeconds;
             routine.due = Time.unscaledTime + (wait == null ? 0 : wait.seconds);
+            routine.frame = frameCount; // resumes in a later frame, as in Unity
             routines.Add(routine);
         }
 
         public static void RunFrame()
         {
             Time.Tick();
+            frameCount++;
             var behaviours = GameObject.all.Where(g => g.activeSelf).SelectMany(g => g.components).OfType<MonoBehaviour>();
             foreach (MonoBehaviour behaviour in behaviours.Where(b => b.enabled).ToList())
             {
@@ -161,7 +165,7 @@ namespace UnityEngine
                 }
                 behaviour.Send("Update");
             }
-            foreach (Routine routine in routines.Where(r => r.due <= Time.unscaledTime && r.owner.gameObject.activeSelf).ToList())
+            foreach (Routine routine in routines.Where(r => r.due <= Time.unscaledTime && r.frame < frameCount && r.owner.gameObject.activeSelf).ToList())
             {
                 Step(routine);
             }
