@@ -2,6 +2,7 @@
 // runs frames and passes on what a user does, one command a line from standard input.
 using System;
 using System.Globalization;
+using System.Linq;
 using System.Threading;
 
 using FTD2XX_NET;
@@ -14,6 +15,7 @@ public static class App
     public static SimulatedProcessor processor;
     public static DualSliderController dualSlider;
     static CommManager.States state = CommManager.currentState;
+    static bool connected;
     static string shownMessage;
 
     public static void Main()
@@ -96,6 +98,15 @@ public static class App
             case "ok":
                 UnityEngine.Object.FindObjectOfType<MessageBox>()?.OnLeftButtonClick();
                 break;
+            case "send":
+                CommManager.sendDataToHardware(words.Skip(1).Select(hex => Convert.ToByte(hex, 16)).ToArray());
+                break;
+            case "close":
+                USB_FTDI.instance.closeHWConnection();
+                break;
+            case "reconnect":
+                USB_FTDI.instance.reconnectHardware(true);
+                break;
             default:
                 Console.WriteLine("Unknown command: " + line);
                 break;
@@ -109,10 +120,11 @@ public static class App
         do
         {
             MonoBehaviour.RunFrame();
-            if (CommManager.currentState != state)
+            if (CommManager.currentState != state || USB_FTDI.instance.isConnected() != connected)
             {
                 state = CommManager.currentState;
-                Console.WriteLine("CommManager.currentState: " + state);
+                connected = USB_FTDI.instance.isConnected();
+                Console.WriteLine("CommManager.currentState: " + state + ", connected: " + connected);
             }
             string message = UnityEngine.Object.FindObjectOfType<MessageBox>()?.message; // while shown
             if (message != shownMessage && (shownMessage = message) != null)
