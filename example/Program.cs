@@ -40,10 +40,7 @@ public static class App
 
         GameObject messageBoxPrefab = new GameObject("MessageBox");
         messageBoxPrefab.SetActive(false);
-        GameObject canvas = new GameObject("Canvas");
-        GameObject fwBinaryManager = new GameObject("FWBinaryManager");
-        fwBinaryManager.transform.SetParent(canvas.transform, false);
-        fwBinaryManager.AddComponent<FWBinaryManager>().messageBoxPrefab = messageBoxPrefab.AddComponent<MessageBox>();
+        new GameObject("FWBinaryManager").AddComponent<FWBinaryManager>().messageBoxPrefab = messageBoxPrefab.AddComponent<MessageBox>();
 
         RectTransform bar = Rect("DualSlider", null, 200);
         dualSlider = bar.gameObject.AddComponent<DualSliderController>();

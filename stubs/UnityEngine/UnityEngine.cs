@@ -29,10 +29,8 @@ namespace UnityEngine
 
         public static void Destroy(Object obj)
         {
-            if (obj is Component component)
-                component.gameObject.components.Remove(component);
-            else
-                GameObject.all.Remove((GameObject)obj);
+            var component = (Component)obj; // the scripts destroy components only
+            component.gameObject.components.Remove(component);
         }
 
         public static void DontDestroyOnLoad(Object target) { }
@@ -194,11 +192,9 @@ namespace UnityEngine
             set { localPosition = parent == null ? value : value - parent.position; }
         }
 
-        public void SetParent(Transform newParent, bool worldPositionStays)
+        public void SetParent(Transform newParent, bool worldPositionStays) // the scripts keep the local position
         {
-            Vector3 keep = position;
             parent = newParent;
-            if (worldPositionStays) position = keep;
         }
     }
 
