@@ -18,6 +18,13 @@ public class ConnectTests
         Assert.True(USB_FTDI.instance.wasDetected());
         Assert.Equal("DE0001", Persister.instance.HWSerialNumber);
         Assert.Equal(CommManager.States.Idle, CommManager.currentState);
+
+        var idleFrames = System.Diagnostics.Stopwatch.StartNew();
+        for (int i = 0; i < 10; i++)
+        {
+            App.Frames(0);
+        }
+        Assert.InRange(idleFrames.ElapsedMilliseconds, 0, 1000); // frames don't wait for bytes that don't come
     }
 
     [Fact]

@@ -84,12 +84,12 @@ public class USB_FTDI : MonoBehaviour
                 lookForHardware();
             }
 
-            if (CommManager.firmwareUpgradeMode)
+            if (CommManager.firmwareUpgradeMode && USBPort.BytesToRead > 0)
             {
                 processRxData_FirmwareUpgradeProtocol();
             }
 
-            if (CommManager.BC127UpgradeMode)
+            if (CommManager.BC127UpgradeMode && USBPort.BytesToRead > 0)
             {
                 processRxData_BC127UpgradeProtocol();
             }
@@ -562,7 +562,7 @@ public class USB_FTDI : MonoBehaviour
             try
             {//DM Protocol
                 bool firstFrameFound = false;
-                while (_isConnected && !firstFrameFound)
+                while (_isConnected && !firstFrameFound && USBPort.BytesToRead > 0)
                 {
                     firstFrameFound = processRxData_DMProtocol();
                 }
@@ -577,7 +577,9 @@ public class USB_FTDI : MonoBehaviour
 
                 USBPort.Close();
                 Debug.Log("LookForFTDIDevice returned: " + LookForFTDIDevice());
+                _readSerialDataCoroutingIsRunning = false;
                 USBPort.Open();
+                _readSerialDataCoroutingIsRunning = true;
             }
 
             if (CommManager.firmwareUpgradeMode || CommManager.BC127UpgradeMode)
