@@ -1,5 +1,7 @@
 using System.IO;
 
+using UnityEngine;
+
 using Xunit;
 
 public class FirmwareUpdateTests
@@ -24,14 +26,69 @@ public class FirmwareUpdateTests
     }
 
     [Fact]
+    public void AProcessorThatNeverAnswersEndsInTheErrorAndTheNextUpdateSendsItsOwnFile()
+    {
+        Scene.Connected();
+        string first = Path.GetTempFileName(), second = Path.GetTempFileName();
+        File.WriteAllBytes(first, new byte[300]);
+        byte[] firmware = new byte[600];
+        new System.Random(8).NextBytes(firmware);
+        File.WriteAllBytes(second, firmware);
+        App.processor.Hung = true;
+        try
+        {
+            Scene.RunUntil("Entered gotErrors", "update " + first);
+            Assert.StartsWith("There was an error", Object.FindObjectOfType<MessageBox>().message);
+        }
+        finally
+        {
+            App.processor.Hung = false;
+        }
+        Scene.Run("ok", "reconnect");
+        Scene.Connected(); // the DM link is back
+
+        Scene.RunUntil("CommManager.currentState: Idle", "update " + second);
+        Assert.Equal(firmware, App.processor.Image);
+        File.Delete(first);
+        File.Delete(second);
+    }
+
+    [Fact]
+    public void AProcessorThatStopsAnsweringDataEndsInTheError()
+    {
+        Scene.Connected();
+        string path = Path.GetTempFileName();
+        File.WriteAllBytes(path, new byte[600]);
+        Scene.Run("update " + path);
+        try
+        {
+            for (int i = 0; i < 300 && FWBinaryManager.state != FWBinaryManager.UpdateState.sendBinary; i++)
+            {
+                App.Frames(0);
+            }
+            App.processor.Hung = true;
+
+            Scene.RunUntil("Entered gotErrors");
+            Assert.StartsWith("There was an error", Object.FindObjectOfType<MessageBox>().message);
+        }
+        finally
+        {
+            App.processor.Hung = false;
+            USB_FTDI.instance.sendUSBData(new byte[] { 0x03, 0x25, 0x25 }, 3); // the processor leaves its bootloader
+            Scene.Run("ok", "wait 0.2");
+            File.Delete(path);
+        }
+    }
+
+    [Fact]
     public void AnUnreadableFileShowsTheErrorAndOKReturnsToIdle()
     {
         Scene.Connected();
         try
         {
-            string output = Scene.RunUntil("MessageBox: There was an error", "update " + Path.Combine(Path.GetTempPath(), "missing.bin"));
+            Scene.RunUntil("Entered gotErrors", "update " + Path.Combine(Path.GetTempPath(), "missing.bin"));
 
-            Assert.Contains("MessageBox: There was an error while upgrading the firmware binary!", output);
+            Assert.Equal("There was an error while upgrading the firmware binary!", Object.FindObjectOfType<MessageBox>().message);
             Scene.Run("ok", "wait 0");
             Assert.Equal(FWBinaryManager.UpdateState.idle, FWBinaryManager.state);
         }

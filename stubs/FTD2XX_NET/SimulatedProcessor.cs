@@ -2,6 +2,7 @@
 // It opens a pseudo-terminal and links its port name (COM1..COM9) in the current folder to it, so that
 // new SerialPort("COM7") opens it. It reads DM frames, drops those with a wrong checksum, prints what it got
 // and answers each good frame with a frame of the same command byte. DM command 0x1F puts it in its bootloader.
+// While Hung it reads and ignores everything, as a processor that has stopped.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -24,6 +25,7 @@ namespace FTD2XX_NET
         bool bootloader;
         readonly List<byte> packet = new List<byte>();
         public readonly List<byte> Image = new List<byte>();
+        public bool Hung;
         int imageAddress, imageSize;
 
         const int O_RDWR_NOCTTY = 0x102;
@@ -58,6 +60,7 @@ namespace FTD2XX_NET
             nint count;
             while ((count = read(master, buffer, buffer.Length)) > 0)
             {
+                if (Hung) continue;
                 foreach (byte b in buffer.Take((int)count))
                 {
                     if (bootloader)

@@ -91,6 +91,7 @@ public class FWBinaryManager : MonoBehaviour
 
                     sendUpdateFirmwareToMCU();
 
+                    pingRetries = 0;
                     genericTimeout = 1.0f;
                     state = UpdateState.waitingTimeout;
                 }
@@ -146,6 +147,10 @@ public class FWBinaryManager : MonoBehaviour
                         }
 
                     }
+                    else if (pingRetries >= 3)
+                    {
+                        state = UpdateState.gotErrors;
+                    }
                     else
                     {
                         pingRetries += 1;
@@ -157,6 +162,7 @@ public class FWBinaryManager : MonoBehaviour
             case UpdateState.sendDownloadCmd:
                 Debug.Log("Entered sendDownloadCmd...");
                 sendDownloadCmd();
+                genericTimeout = 5.0f;
                 state = UpdateState.waitingForAck_2;
                 break;
 
@@ -169,11 +175,20 @@ public class FWBinaryManager : MonoBehaviour
                 {
                     state = UpdateState.gotErrors;
                 }
+                else if (genericTimeout > 0f)
+                {
+                    genericTimeout -= Time.deltaTime;
+                }
+                else
+                {
+                    state = UpdateState.gotErrors;
+                }
                 break;
 
             case UpdateState.sendBinary:
                 Debug.Log("Entered sendBinary...");
                 sendFWBinary();
+                genericTimeout = 5.0f;
                 state = UpdateState.waitingForAck_3;
                 break;
 
@@ -198,11 +213,20 @@ public class FWBinaryManager : MonoBehaviour
                 {
                     state = UpdateState.gotErrors;
                 }
+                else if (genericTimeout > 0f)
+                {
+                    genericTimeout -= Time.deltaTime;
+                }
+                else
+                {
+                    state = UpdateState.gotErrors;
+                }
                 break;
 
             case UpdateState.finishedFWUpdate:
                 Debug.Log("Entered finishedFWUpdate...");
                 sendResetCmd();
+                genericTimeout = 5.0f;
                 state = UpdateState.waitingForAck_4;
                 break;
 
@@ -228,6 +252,14 @@ public class FWBinaryManager : MonoBehaviour
                                 JsonController.GetText(TextID.ok, "OK"), "");
                     state = UpdateState.gotErrors;
                 }
+                else if (genericTimeout > 0f)
+                {
+                    genericTimeout -= Time.deltaTime;
+                }
+                else
+                {
+                    state = UpdateState.gotErrors;
+                }
                 break;
 
             case UpdateState.reconnectToProcessor:
@@ -243,6 +275,12 @@ public class FWBinaryManager : MonoBehaviour
 
             case UpdateState.gotErrors:
                 Debug.Log("WARNING!!! Entered gotErrors...");
+                if (firmwareBinary != null)
+                {
+                    firmwareBinary.Close();
+                    firmwareBinary = null;
+                }
+
                 genericMessageBox.Show(JsonController.GetText(TextID.error_upgrading_firmware, "There was an error while upgrading the firmware binary!"),
                                     JsonController.GetText(TextID.ok, "OK"), "");
                 
@@ -257,7 +295,9 @@ public class FWBinaryManager : MonoBehaviour
     private void MessageErrorOKButtonCallbak()
     {
         genericMessageBox.setLeftBtnDelegate(null);
+        CommManager.firmwareUpgradeMode = false;
         state = UpdateState.idle;
+        USB_FTDI.instance.startCoroutine();
     }
 
     int getFirmwareImageSize()
