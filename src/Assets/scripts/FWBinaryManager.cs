@@ -337,7 +337,7 @@ public class FWBinaryManager : MonoBehaviour
 
     public void sendFWBinary()
     {
-        int checksum = 36;//32+4
+        int checksum = (int)TxOpCodes.send_data;
         int fwPacketSize = 0;
         byte[] fwPacket = new byte[255];
 
@@ -399,7 +399,7 @@ public class FWBinaryManager : MonoBehaviour
 
         firmwareBinarySize = getFirmwareImageSize();
 
-        int checksum = 33;//32+1
+        int checksum = (int)TxOpCodes.download;
         checksum = checksum + ((firmwareMemAddr >> 24) & 0xFF);
         checksum = checksum + ((firmwareMemAddr >> 16) & 0xFF);
         checksum = checksum + ((firmwareMemAddr >> 8) & 0xFF);

@@ -332,11 +332,11 @@ public class USB_FTDI : MonoBehaviour
     {
         byte rxDataByte = (byte)USBPort.ReadByte();
 
-        if (rxDataByte == 0xCC)
+        if (rxDataByte == (byte)FWBinaryManager.RxOpCodes.ack)
         {
             FWBinaryManager.receivedAck = true;
         }
-        else if (rxDataByte == 0x33)
+        else if (rxDataByte == (byte)FWBinaryManager.RxOpCodes.nak)
         {
             FWBinaryManager.receivedNak = true;
         }
