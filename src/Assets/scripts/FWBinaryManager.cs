@@ -6,16 +6,16 @@ public class FWBinaryManager : MonoBehaviour
 {
     public enum RxOpCodes
     {
-        ack = (byte)0xCC,
-        nak = (byte)0x33
+        ack = 0xCC,
+        nak = 0x33
     }
 
     public enum TxOpCodes
     {
-        ping = (byte)0x20,          // 32
-        download = (byte)0x21,      // 33
-        send_data = (byte)0x24,     // 36
-        reset = (byte)0x25,         // 37
+        ping = 0x20,          // 32
+        download = 0x21,      // 33
+        send_data = 0x24,     // 36
+        reset = 0x25,         // 37
     }
 
     [HideInInspector]
