@@ -94,7 +94,7 @@ public class USB_FTDI : MonoBehaviour
                 processRxData_BC127UpgradeProtocol();
             }
         }
-        catch (System.TimeoutException e)
+        catch (System.TimeoutException)
         {
             Debug.Log("System.TimeoutException in serial.ReadLine - " + Time.unscaledTime);
         }
@@ -434,7 +434,7 @@ public class USB_FTDI : MonoBehaviour
             // I  added this for the case where we have no bytes received... impossible to divide 0 by 0 , so add if statement 
             if ((_rxDataLength - 1) != 0)
             {
-                cksum = (Int32)(cksum / (_rxDataLength - 1));
+                cksum = cksum / (_rxDataLength - 1);
             }
             else
             {
@@ -466,7 +466,7 @@ public class USB_FTDI : MonoBehaviour
         {
             if (_isConnected)
             {
-                Persister.instance.txInProgress = true;//added
+                Persister.instance.txInProgress = true;
 
                 byte[] txData = new byte[10 * data.Length];
                 int ii = 0;
@@ -518,12 +518,12 @@ public class USB_FTDI : MonoBehaviour
                     
                 }
 
-                Persister.instance.txInProgress = false;//added
+                Persister.instance.txInProgress = false;
             }
         }
         catch
         {
-            Persister.instance.txInProgress = false;//added
+            Persister.instance.txInProgress = false;
         }
     }
 
@@ -567,7 +567,7 @@ public class USB_FTDI : MonoBehaviour
                     firstFrameFound = processRxData_DMProtocol();
                 }
             }
-            catch (System.TimeoutException e)
+            catch (System.TimeoutException)
             {
                 Debug.Log("System.TimeoutException in serial.ReadLine - " + Time.unscaledTime);
             }
