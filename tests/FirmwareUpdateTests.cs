@@ -74,7 +74,7 @@ public class FirmwareUpdateTests
         finally
         {
             App.processor.Hung = false;
-            USB_FTDI.instance.sendUSBData(new byte[] { 0x03, 0x25, 0x25 }, 3); // the processor leaves its bootloader
+            LeaveBootloader();
             Scene.Run("ok", "wait 0.2");
             File.Delete(path);
         }
@@ -94,7 +94,13 @@ public class FirmwareUpdateTests
         }
         finally
         {
-            USB_FTDI.instance.sendUSBData(new byte[] { 0x03, 0x25, 0x25 }, 3); // the processor leaves its bootloader
+            LeaveBootloader();
         }
+    }
+
+    static void LeaveBootloader()
+    {
+        byte reset = (byte)FWBinaryManager.TxOpCodes.reset;
+        USB_FTDI.instance.sendUSBData(new byte[] { 0x03, reset, reset }, 3); // the processor leaves its bootloader
     }
 }
